@@ -92,7 +92,7 @@ namespace MageLauncher
                 var inStream = new MemoryStream(data, position + 10, length - 12, false);
                 Program.MainForm.GlobalChatLogBox.WriteMessage($"\n Function: {data[position + 11]}\n{BitConverter.ToString(inStream.ToArray())}", Color.Blue);
 
-                switch (data[4])
+                switch (data[position + 11])
                 {
                     case 0x03:
                         break;

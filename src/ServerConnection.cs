@@ -105,7 +105,7 @@ namespace MageLauncher
                 TcpClient = new TcpClient();
                 TcpClient.NoDelay = true;
                 TcpClient.Connect("127.0.0.1", 10600);
-                ProcessReceiveThread = new Thread(ProcessReceive);
+                ProcessReceiveThread = new Thread(ProcessReceive) { IsBackground = true };
 
                 _receiveBuffer = new byte[TcpClient.ReceiveBufferSize];
 

@@ -1,0 +1,6 @@
+namespace MageLauncher
+{
+    public enum PacketOutFunction : byte
+    {
+    }
+}
