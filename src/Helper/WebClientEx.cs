@@ -11,7 +11,7 @@ namespace Helper
     /// </summary>
     public class WebClientEx : WebClient
     {
-        public int TimeoutMilliseconds = 30000;
+        private const int TimeoutMilliseconds = 30000;
 
         private readonly Interval _sinceProgress = new Interval();
 
