@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using Helper.Timing;
-using MageLauncher;
 using MageLauncher.Properties;
 using Xunit;
 
