@@ -168,6 +168,8 @@ namespace MageLauncher
             catch (Exception)
             {
                 Program.MainForm.GlobalChatLogBox.WriteMessage("Network Send Error! Disconnecting....", Color.Red);
+                server.DisconnectReason = "Send (Byte) Error";
+                server.Disconnect = true;
             }
         }
 
@@ -181,6 +183,8 @@ namespace MageLauncher
             catch (Exception)
             {
                 Program.MainForm.GlobalChatLogBox.WriteMessage("Network SendCallback Error! Disconnecting....", Color.Red);
+                syncResult.Server.DisconnectReason = "SendCallback Error";
+                syncResult.Server.Disconnect = true;
             }
         }
     }

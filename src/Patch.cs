@@ -316,6 +316,10 @@ namespace MageLauncher
                 System.Windows.Forms.MessageBox.Show($"{Properties.Resources.MessageBox_Message_Error_Launching}{Environment.NewLine}{e.Message}", Properties.Resources.MessageBox_Title_Launcher, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
+            finally
+            {
+                app.Dispose();
+            }
         }
     }
 }

@@ -125,6 +125,9 @@ namespace MageLauncher
             catch (Exception ex_new)
             {
                 Program.MainForm.GlobalChatLogBox.WriteMessage(string.Format("Server Connection Exception! Connection Failed. [{0}]", ex_new.Message), Color.Red);
+                TcpClient?.Close();
+                DisconnectReason = ex_new.Message;
+                Disconnect = true;
             }
         }
 
