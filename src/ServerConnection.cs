@@ -83,7 +83,7 @@ namespace MageLauncher
                     }
                     else
                     {
-                        Ping = ((int) ((_pingTime - PingInterval*PingSampleCount)/PingSampleCount));
+                        Ping = (int) ((_pingTime - PingInterval*PingSampleCount)/PingSampleCount);
 
                         _pingSamples = 0;
                         _pingTime = 0;
@@ -122,11 +122,11 @@ namespace MageLauncher
 
                 ProcessReceiveThread.Start();
             }
-            catch (Exception ex_new)
+            catch (Exception ex)
             {
-                Program.MainForm.GlobalChatLogBox.WriteMessage(string.Format("Server Connection Exception! Connection Failed. [{0}]", ex_new.Message), Color.Red);
+                Program.MainForm.GlobalChatLogBox.WriteMessage(string.Format("Server Connection Exception! Connection Failed. [{0}]", ex.Message), Color.Red);
                 TcpClient?.Close();
-                DisconnectReason = ex_new.Message;
+                DisconnectReason = ex.Message;
                 Disconnect = true;
             }
         }
@@ -163,7 +163,6 @@ namespace MageLauncher
 
         private void SendCallback(IAsyncResult ar)
         {
-            var syncResult = (SendCallbackSyncResult) ar.AsyncState;
             try
             {
                 TcpClient.Client.EndSend(ar);
@@ -179,8 +178,6 @@ namespace MageLauncher
         {
             try
             {
-                try
-                {
                 var resume = 0;
                 while (Connected)
                 {
@@ -209,9 +206,9 @@ namespace MageLauncher
 
                         var processed = Network.GameRecv(this, _receiveBuffer, count + resume);
 
-                            if (count + resume != processed)
+                        if (count + resume != processed)
                         {
-                            resume = (count  + resume) - processed;
+                            resume = (count + resume) - processed;
                             Array.Copy(_receiveBuffer, processed, _receiveBuffer, 0, resume);
                         }
                         else
@@ -226,15 +223,11 @@ namespace MageLauncher
                         }
                     }
                 }
-                }
-                catch (Exception e)
-                {
-                    Program.MainForm.GlobalChatLogBox.WriteMessage(string.Format("[ProcessReceive] , Player: {0}, Function: {1}, Message: {2}, Trace: {3}",
-                        Username, e.TargetSite, e.Message, Helper.ExtException.GetStackTrace(e)), Color.Red);
-                }
             }
-            finally
+            catch (Exception e)
             {
+                Program.MainForm.GlobalChatLogBox.WriteMessage(string.Format("[ProcessReceive] , Player: {0}, Function: {1}, Message: {2}, Trace: {3}",
+                    Username, e.TargetSite, e.Message, Helper.ExtException.GetStackTrace(e)), Color.Red);
             }
         }
 
