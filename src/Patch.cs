@@ -17,10 +17,6 @@ namespace MageLauncher
         public static WebClientEx Web;
         public static bool ForceUpdate = false;
 
-        static Patch()
-        {
-        }
-
         /// <summary>
         /// Check whether the current version of the launcher is up to date.
         /// </summary>
@@ -141,7 +137,7 @@ namespace MageLauncher
         public static string GetGameLocalVersion(string GameFolder)
         {
             string localGameVersion;
-            string versionFilePath = $"{Program.BaseDirectory}{GameFolder}\\{"version.txt"}";
+            string versionFilePath = $"{Program.BaseDirectory}{GameFolder}\\version.txt";
             FileInfo versionFile = new FileInfo(versionFilePath);
 
             if (Program.ShowExtraDebugMessages)
@@ -288,11 +284,11 @@ namespace MageLauncher
             {
             }
 
-            Program.MainForm.PatchStatusLabel.Text = $"Launching Game...";
+            Program.MainForm.PatchStatusLabel.Text = "Launching Game...";
 
             TimeHelper.SpinApplication(1000);
 
-            string startupPath = Application.StartupPath.ToString();
+            string startupPath = Application.StartupPath;
 
             var appPath = $@"{startupPath}\{GameFolder}\{GameExecutableFile}";
 
