@@ -26,16 +26,16 @@ namespace MageLauncher
 
         private static int GetChecksum(byte[] data, int position, int length)
         {
-            var temp = 126;
-            var buffer = temp;
+            var sum = 126;
+            var sumOfSums = sum;
 
             for (var i = 2; i < length - 2; i++)
             {
-                temp = (data[position + i] + temp) & 0xFF;
-                buffer = (temp + buffer) & 0xFF;
+                sum = (data[position + i] + sum) & 0xFF;
+                sumOfSums = (sum + sumOfSums) & 0xFF;
             }
 
-            return ((buffer - ((temp + buffer) << 8))) & 0xFFFF;
+            return (sumOfSums - ((sum + sumOfSums) << 8)) & 0xFFFF;
         }
 
         public static int GameRecv(ServerConnection server, byte[] data, int size)
